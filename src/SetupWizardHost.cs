@@ -169,9 +169,12 @@ wizardContext.Account ?? Global.Account
         case StartupModes.FullSetup:
         wizard = build.WizardBuilder.BuildSetupWizard(wizardContext);
         break;
+        case StartupModes.PassPhrase:
+        wizard = build.WizardBuilder.BuildPassPhraseWizard(wizardContext);
+        break;
         case StartupModes.None:
         default:
-        // Only EasySetup and FullSetup are valid here.
+        // Only EasySetup, FullSetup and PassPhrase are valid here.
         throw new System.ArgumentOutOfRangeException(StringLookup.az(-253695969), mode, null);
         }
         if ((object) wizard != null && wizard.Steps.Any()) {
