@@ -220,7 +220,7 @@ namespace SOSOnlineBackup.Client.Library.Wizards
         public Wizard BuildEasySetupWizard(OnlineBackupWizardContext context)
         {
             var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            return new Wizard(new WizardStep("Easy setup", new Label { Text = "Your documents folder will be backed up:\n" + documents, Dock = DockStyle.Fill },
+            return new Wizard(new WizardStep("Easy setup", new Label { Text = "Your documents folder will be backed up:\n" + documents },
                 () => SaveBackupset(context.Account, new[] { documents })));
         }
 
@@ -245,7 +245,7 @@ namespace SOSOnlineBackup.Client.Library.Wizards
             remove.Click += (sender, e) => folders.Items.Remove(folders.SelectedItem);
             var choose = new Panel();
             choose.Controls.AddRange(new Control[] { folders, add, remove });
-            var review = new Label { Dock = DockStyle.Fill };
+            var review = new Label();
             review.VisibleChanged += (sender, e) => review.Text = "These folders will be backed up:\n" + string.Join("\n", folders.Items.Cast<string>());
             return new Wizard(
                 new WizardStep("Choose the folders to back up", choose, null),
@@ -257,7 +257,7 @@ namespace SOSOnlineBackup.Client.Library.Wizards
         /// </summary>
         public Wizard BuildPassPhraseWizard(OnlineBackupWizardContext context)
         {
-            var passPhrase = new TextBox { UseSystemPasswordChar = true, Dock = DockStyle.Top };
+            var passPhrase = new TextBox { UseSystemPasswordChar = true };
             return new Wizard(new WizardStep("Enter the passphrase of your account", passPhrase, () =>
             {
                 var encrypted = ProtectString.Protect(passPhrase.Text);
