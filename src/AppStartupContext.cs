@@ -494,7 +494,7 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
 
     /// <summary>
     /// Only relevant for PMU builds. A missing PMU backup set shows a warning and requests
-    /// shutdown. Shutdown is asynchronous, so the PMU setup form below is still created.
+    /// shutdown; the PMU setup form is then not created.
     /// </summary>
     public void EnsurePmuBackupSet(Account account)
     {
@@ -507,6 +507,7 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
         {
             SOSMessageBox.Show(null, StringLookup.az(-253694193), SOSMessageBoxButtons.OK, MessageBoxIcon.Warning);
             System.Windows.Application.Current.Shutdown();
+            return;
         }
 
         Show(new FrmPmuSetup { Icon = SOSOnlineBackup.Common.ImageResource.ApplicationIcon });
@@ -572,10 +573,12 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
     {
         try
         {
-            var process = new Process();
-            process.StartInfo.FileName = Path.Combine(ApplicationSettings.ApplicationFolder, StringLookup.az(-253695819));
-            process.Start();
-            SysLog.Info(StringLookup.az(-253695858), process.StartInfo.FileName);
+            using (var process = new Process())
+            {
+                process.StartInfo.FileName = Path.Combine(ApplicationSettings.ApplicationFolder, StringLookup.az(-253695819));
+                process.Start();
+                SysLog.Info(StringLookup.az(-253695858), process.StartInfo.FileName);
+            }
         }
         catch (Exception e)
         {

@@ -99,7 +99,9 @@ wizardContext.Account ?? Global.Account
         if (ShouldShowWizard()) {
             IWizardView
              view;
-            BuildWizardView(StartupModes.FullSetup, out view);
+            if (!BuildWizardView(StartupModes.FullSetup, out view)) {
+                return false;
+            }
             ((System.Windows.Forms.Form) view).Closed += OnWizardFormClosed;
             ((System.Windows.Forms.Form) view).Show();
             args.SetServiceMode(false);
