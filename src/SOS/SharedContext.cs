@@ -145,13 +145,13 @@ namespace SOS.SharedContext
     /// Single instance: the first process holds a named mutex and listens on a pipe of the same
     /// name; each later process sends its arguments there and gets false.
     /// </summary>
-    public static class k<T> where T : Application, ISingleInstanceHandler
+    public static class SingleInstance<T> where T : Application, ISingleInstanceHandler
     {
         private static Mutex _mutex;
         private static NamedPipeServerStream _server;
         private static volatile bool _listening;
 
-        public static bool cm(string key)
+        public static bool InitializeAsFirstInstance(string key)
         {
             bool created;
             _mutex = new Mutex(true, key, out created);
@@ -174,7 +174,7 @@ namespace SOS.SharedContext
             return true;
         }
 
-        public static void cl()
+        public static void Cleanup()
         {
             _listening = false;
             if (_server != null)
@@ -205,7 +205,7 @@ namespace SOS.SharedContext
             }
             catch (Exception) when (!_listening)
             {
-                // cl closed the pipe.
+                // Cleanup closed the pipe.
             }
         }
     }

@@ -49,7 +49,7 @@ public sealed partial class App : System.Windows.Application
             base.OnStartup(e);
             // Only the first instance continues; a later one shuts down and its arguments go to
             // HandleSecondInstance.
-            if (k<App>.cm(instanceKey)) {
+            if (SingleInstance<App>.InitializeAsFirstInstance(instanceKey)) {
                 if (HasShutdownArgument(e.Args)) {
                     // Shutdown is only requested here, so the rest of startup still runs before
                     // the app exits.
@@ -173,7 +173,7 @@ Source = new System.Uri(StringLookup.az(-253697961))}
     }
     void OnApplicationExit (object sender, System.Windows.ExitEventArgs e) {
         workingOperation.Dispose();
-        k<App>.cl();
+        SingleInstance<App>.Cleanup();
         Context.I.Dispose();
     }
 
