@@ -45,7 +45,7 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
     public IFrmWizardHomePage FrmWizardHomePage { get; private set; }
 
     private readonly AutoStartRegistry _autoStartRegistry = new AutoStartRegistry();
-    private bool _classic;
+    private bool _loggedOut;
     private readonly SStorageArgs _args;
     private readonly IEventBus _eventBus = new EventBus();
 
@@ -56,7 +56,7 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
 
     private readonly SOSOnlineBackup.Client.Library.Core.Build _build;
     private readonly IAgentServiceClient _agentServiceClient;
-    private readonly SetupWizardHost _applicationContext;
+    private readonly SetupWizardHost _setupWizardHost;
 
     public AppStartupContext(string[] args, IAgentServiceClient agentServiceClient)
     {
@@ -66,9 +66,9 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
         _args = new SStorageArgs(args);
 
         _build = BuildLoader.Build;
-        _applicationContext = new SetupWizardHost(_build, _args);
+        _setupWizardHost = new SetupWizardHost(_build, _args);
 
-        _applicationContext.AddAccountChangedHandler(
+        _setupWizardHost.AddAccountChangedHandler(
             (o, e) =>
             { 
                 e.SetFinished(ShowConfigured(e.GetAccount()));
@@ -139,8 +139,8 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
                 return;
             }
 
-            var authServise = new AuthService();
-            account = authServise.Auth(new Credentials { Login = username, Password = password }, null, null);
+            var authService = new AuthService();
+            account = authService.Auth(new Credentials { Login = username, Password = password }, null, null);
         }
         catch (Exception e)
         {
@@ -152,21 +152,18 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
                 && mfaException != null
                 && mfaException.AuthState == MfaAuthStateEnum.Failed)
             {
-                // Copies for the closure, because username and password are locals of this method.
-                var username1 = username;
-                var password1 = password;
                 Show(GetLoginWindow(), view =>
                 {
-                    if (!string.IsNullOrEmpty(username1)
-                        && !string.IsNullOrEmpty(password1)
-                        && _applicationContext.GetWizardContext() != null
+                    if (!string.IsNullOrEmpty(username)
+                        && !string.IsNullOrEmpty(password)
+                        && _setupWizardHost.GetWizardContext() != null
                         && view.DataContext is LoginViewModel)
                     {
                         var viewModel = (LoginViewModel)view.DataContext;
                         if (viewModel.SignInViewModel != null)
                         {
-                            viewModel.SignInViewModel.Username = username1;
-                            viewModel.SignInViewModel.Password = password1;
+                            viewModel.SignInViewModel.Username = username;
+                            viewModel.SignInViewModel.Password = password;
                             viewModel.SignInViewModel.SignIn.Execute();
                         }
                     }
@@ -223,9 +220,9 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
         System.Windows.Application.Current.SessionEnding +=
             (sender, e) =>
             {
-                if (_applicationContext != null)
+                if (_setupWizardHost != null)
                 {
-                    _applicationContext.ReleaseWizardContext();
+                    _setupWizardHost.ReleaseWizardContext();
                 }
             };
 
@@ -369,21 +366,21 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
         {
             // Accounts without easy backup go through the setup wizard first, if one is available,
             // before the home page opens.
-            if (!_applicationContext.GetWizardContext().Account.IsEasyBackupAvailable)
+            if (!_setupWizardHost.GetWizardContext().Account.IsEasyBackupAvailable)
             {
-                if (_applicationContext.TryShowWizard())
+                if (_setupWizardHost.TryShowWizard())
                 {
                     return;
                 }
             }
             
-            ShowConfigured(_applicationContext.GetWizardContext().Account);
+            ShowConfigured(_setupWizardHost.GetWizardContext().Account);
         }
         else // Cancel
         {
-            // _classic is set from the last wizard home page close and is true only after a
-            // logout. Cancelling the login that follows also turns off auto-login.
-            if (_classic)
+            // _loggedOut comes from the last wizard home page close. Cancelling the login that
+            // follows a logout also turns off auto-login.
+            if (_loggedOut)
             {
                 Config.Instance.AutoLogin = false;
                 Config.Instance.Save();
@@ -396,7 +393,7 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
     {
         // Recorded before branching, so a later login-window cancel knows whether it followed a
         // logout.
-        _classic = frm.IsLogout;
+        _loggedOut = frm.IsLogout;
         if (frm.GoToClassicView)
         {
             Show(GetClassicFramework());
@@ -550,11 +547,11 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
     /// </summary>
     private Window GetLoginWindow()
     {
-        _applicationContext.CreateWizardContext();
+        _setupWizardHost.CreateWizardContext();
         return new Login
         {
             Icon = SOSOnlineBackup.Common.ImageResource.ApplicationIcon,
-            DataContext = new LoginViewModel(_applicationContext.GetWizardContext())
+            DataContext = new LoginViewModel(_setupWizardHost.GetWizardContext())
         };
     }
 
@@ -625,7 +622,7 @@ internal sealed class AppStartupContext : ApplicationContext, IContext
         IWizardView startupWizard;
         // When no wizard is built for the mode, the callback still runs with true, so callers
         // continue as if it had completed.
-        if (_applicationContext.BuildWizardView(wizardMode, out startupWizard))
+        if (_setupWizardHost.BuildWizardView(wizardMode, out startupWizard))
         {
             if (ApplicationSettings.IntegrateWinFormsToHomePage)
             {
