@@ -67,7 +67,7 @@ public sealed class SetupWizardHost {
     /// CreateWizardContext has replaced it.
     /// </summary>
     public void ReleaseWizardContext () {
-        if ((object) wizardContext != null) {
+        if (wizardContext != null) {
             wizardContext.OnLogin -= OnWizardLogin;
             wizardContext.Dispose();
         }
@@ -116,18 +116,16 @@ wizardContext.Account ?? Global.Account
             form.Closed -= OnWizardFormClosed;
             // Reacts only to the form of the current presenter; a stale form from an earlier
             // wizard is ignored.
-            if ((object) presenter != null && (object) form == (object) presenter.GetView()) {
+            if (presenter != null && form == presenter.GetView()) {
                 var handler = accountChanged;
                 if (handler != null) {
                     var
      eventArgs = new WizardFinishedEventArgs();
                     eventArgs.SetAccount(wizardContext.Account);
-                    var
-     finishedArgs = eventArgs;
-                    handler(this, finishedArgs);
+                    handler(this, eventArgs);
                     // The presenter survives unless a handler marks the args finished, so the
                     // wizard can be shown again.
-                    if (finishedArgs.IsFinished()) {
+                    if (eventArgs.IsFinished()) {
                         presenter.Dispose();
                         presenter = null;
                     }
@@ -144,7 +142,7 @@ wizardContext.Account ?? Global.Account
         Global.Account = wizardContext.Account;
         if (!ShouldShowWizard()) {
             wizard = null;
-            if ((object) presenter != null) {
+            if (presenter != null) {
                 presenter.Dispose();
             }
             presenter = null;
@@ -161,7 +159,7 @@ wizardContext.Account ?? Global.Account
     /// </summary>
     public bool BuildWizardView (StartupModes mode, out IWizardView view) {
         view = null;
-        if ((object) wizardContext == null) {
+        if (wizardContext == null) {
             CreateWizardContext();
         }
         switch (mode) {
@@ -179,13 +177,13 @@ wizardContext.Account ?? Global.Account
         // Only EasySetup, FullSetup and PassPhrase are valid here.
         throw new System.ArgumentOutOfRangeException(StringLookup.az(-253695969), mode, null);
         }
-        if ((object) wizard != null && wizard.Steps.Any()) {
+        if (wizard != null && wizard.Steps.Any()) {
             presenter = build.PresenterLoader.GetPresenter(wizard, RedrawSuspendMode.None);
             presenter.TextSubmit = Resources.Wizard_FinishButton_Text;
             presenter.GetView().Icon = ImageResource.ApplicationIcon;
             view = (IWizardView) presenter.GetView();
         }
-        return (object) view != null;
+        return view != null;
     }
     /// <summary>
     /// Carries the account to handlers; a handler sets Finished to let the host dispose the wizard
